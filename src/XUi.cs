@@ -152,7 +152,7 @@ namespace UplayOffline
     internal static class Updater
     {
         const string Api = "https://updates.example/uplay-offline-update";
-        static readonly string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "UplayOffline");
+        internal static readonly string Dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "UplayOffline");
         public static bool Ready;
         static string newVer = "", url = "", sha = "", notes = ""; static long size;
         public static void Cleanup()
