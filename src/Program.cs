@@ -64,7 +64,7 @@ namespace UplayOffline
 
         public void ShowUpdateHint(string ver)
         {
-            lbHint.Text = "Доступна версия " + ver + " — нажмите, чтобы обновить";
+            lbHint.Text = "Версия " + Program.Ver + " · доступна " + ver + " — нажмите, чтобы обновить";
             lbHint.ForeColor = Theme.Pink;
             lbHint.Cursor = Cursors.Hand;
         }

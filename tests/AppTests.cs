@@ -8,7 +8,7 @@ namespace UplayOffline.Tests
 {
     public class AppTests
     {
-        const string Hint = "Доступна версия 2.3";
+        const string Hint = "доступна 2.3";
 
         [Fact]
         public void Start_ShowsMainWindow_ChecksForUpdates_DragsAndCloses()
