@@ -37,9 +37,9 @@ namespace UplayOffline
                                        AutoSize = false, Bounds = new Rectangle(pad, pad, W - pad * 2, Theme.D(40)) };
             lbHint = new Label { Text = "Версия " + Program.Ver, Font = Theme.F(9), ForeColor = Theme.Muted, BackColor = Color.Transparent,
                                  AutoSize = false, Bounds = new Rectangle(pad, H - pad - Theme.D(20), W - pad * 2, Theme.D(20)) };
-            // Строка внизу после проверки становится подсказкой: клик по ней снова предлагает обновление.
+            // Once a check finds an update this line becomes the hint, and a click on it offers the update again.
             lbHint.Click += delegate { Updater.Offer(this, true); };
-            // Окно без рамки закрывается только этой кнопкой.
+            // A borderless window has no other way to close.
             XButton bClose = new XButton { Text = "Закрыть", Font = Theme.F(10), Style = XButton.Kind.Ghost };
             bClose.SetBounds(pad, pad + Theme.D(64), Theme.D(140), Theme.D(42));
             bClose.Click += delegate { Close(); };
