@@ -23,7 +23,10 @@ namespace UplayOffline.Tests
                 act(d);
             };
             t.Start();
-            return show();
+            T r = show();
+            // Lets Mono destroy the closed dialog's X window, which the updater tests would find.
+            Application.DoEvents();
+            return r;
         }
 
         static void Press(XDialog d, string text) { d.Controls.OfType<XButton>().First(b => b.Text == text).PerformClick(); }
@@ -46,6 +49,7 @@ namespace UplayOffline.Tests
         public void Info_ClosesThroughItsButton()
         {
             Run(() => { XDialog.Info(null, "Сообщение", "Текст"); return 0; }, d => Press(d, "Понятно"));
+            Assert.False(App.Shows("Понятно"));
         }
     }
 }
