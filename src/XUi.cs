@@ -56,8 +56,7 @@ namespace UplayOffline
 
             // Высоту считает система, по фактическому переносу — так текст всегда влезает и
             // кнопки не наезжают на него.
-            Size sz = TextRenderer.MeasureText(text, fBody, new Size(W - pad * 2, 2000), TextFormatFlags.WordBreak);
-            int bodyH = sz.Height;
+            int bodyH = TextRenderer.MeasureText(text, fBody, new Size(W - pad * 2, 2000), TextFormatFlags.WordBreak).Height;
             // Height is pad, title band, measured body, gap, button row and pad.
             int H = pad + Theme.D(40) + bodyH + Theme.D(26) + Theme.D(42) + pad;
             ClientSize = new Size(W, H);
