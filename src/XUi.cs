@@ -174,7 +174,7 @@ namespace UplayOffline
             // This setting is process-wide and is reapplied for every client.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             WebClient wc = new WebClient { Encoding = Encoding.UTF8 };
-            wc.Headers[HttpRequestHeader.UserAgent] = "UplayOffline/2.2 (ads)";
+            wc.Headers[HttpRequestHeader.UserAgent] = "UplayOffline/" + Program.Ver + " (ads)";
             return wc;
         }
 
