@@ -264,10 +264,9 @@ namespace UplayOffline
                     // File.Move throws when the destination exists, so a backup left from an
                     // earlier update is removed first.
                     if (File.Exists(backup)) File.Delete(backup);
-                    // Windows refuses to overwrite the running exe but allows renaming it. The old
-                    // file moves aside first and the new one takes its name. If that second move
-                    // fails, the backup is moved back and the exception is rethrown, so the catch
-                    // deletes the download and reports the error.
+                    // The old file moves aside first and the new one takes its name. If that second
+                    // move fails, the backup is moved back and the exception is rethrown, so the
+                    // catch deletes the download and reports the error.
                     File.Move(exe, backup);
                     try { File.Move(tmp, exe); }
                     catch { File.Move(backup, exe); throw; }
