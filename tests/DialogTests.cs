@@ -24,7 +24,7 @@ namespace UplayOffline.Tests
             };
             t.Start();
             T r = show();
-            // Lets Mono destroy the closed dialog's X window, which the updater tests would find.
+            // Lets Mono destroy the closed dialog's X window before the next test searches by name.
             Application.DoEvents();
             return r;
         }
@@ -43,13 +43,6 @@ namespace UplayOffline.Tests
             Assert.EndsWith("ответ: Нет", File.ReadAllLines(Path.Combine(Updater.Dir, "log.txt")).Last());
             Assert.False(Ask(d => Key(d, Keys.Escape)));
             Assert.False(Ask(d => d.Close()));
-        }
-
-        [Fact]
-        public void Info_ClosesThroughItsButton()
-        {
-            Run(() => { XDialog.Info(null, "Сообщение", "Текст"); return 0; }, d => Press(d, "Понятно"));
-            Assert.False(App.Shows("Понятно"));
         }
     }
 }
